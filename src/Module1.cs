@@ -590,7 +590,7 @@ static unsafe partial class Module1
 	/// Windows Forms needs the single-threaded apartment on the UI thread.
 	/// </summary>
 	[STAThread]
-	internal static int main(string[] args)
+	internal static int Main(string[] args)
 	{
 		Application.EnableVisualStyles();
 		// This must run before the first window is created, or it throws.
@@ -962,6 +962,6 @@ static unsafe partial class Module1
 
 	internal static void* NewArray(uint cb)
 	{
-		return @new(cb);
+		return OperatorNew(cb);
 	}
 }
