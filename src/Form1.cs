@@ -7,7 +7,13 @@ namespace ZenlaLio
 	internal unsafe class Form1 : Form
 	{
 		private Button buttonSettings;
+		private Button buttonConvert;
 		private Label labelSettings;
+
+		/// <summary>
+		/// The one CSaft that every conversion runs on.
+		/// </summary>
+		private CSaft* saft = (CSaft*)Module1.NewArray((uint)sizeof(CSaft));
 
 		public Form1()
 		{
@@ -17,6 +23,7 @@ namespace ZenlaLio
 		private void InitializeComponent()
 		{
 			buttonSettings = new Button();
+			buttonConvert = new Button();
 			labelSettings = new Label();
 			SuspendLayout();
 			// 
@@ -29,12 +36,21 @@ namespace ZenlaLio
 			buttonSettings.Text = "Settings...";
 			buttonSettings.Click += new EventHandler(buttonSettings_Click);
 			// 
+			// buttonConvert
+			// 
+			buttonConvert.Location = new System.Drawing.Point(12, 41);
+			buttonConvert.Name = "buttonConvert";
+			buttonConvert.Size = new System.Drawing.Size(100, 23);
+			buttonConvert.TabIndex = 1;
+			buttonConvert.Text = "Convert...";
+			buttonConvert.Click += new EventHandler(buttonConvert_Click);
+			// 
 			// labelSettings
 			// 
 			labelSettings.AutoSize = true;
 			labelSettings.Location = new System.Drawing.Point(12, 70);
 			labelSettings.Name = "labelSettings";
-			labelSettings.TabIndex = 1;
+			labelSettings.TabIndex = 2;
 			// 
 			// Form1
 			// 
@@ -42,6 +58,7 @@ namespace ZenlaLio
 			AutoScaleMode = AutoScaleMode.Font;
 			ClientSize = new System.Drawing.Size(284, 261);
 			Controls.Add(buttonSettings);
+			Controls.Add(buttonConvert);
 			Controls.Add(labelSettings);
 			Name = "Form1";
 			Text = "Form1";
@@ -67,6 +84,24 @@ namespace ZenlaLio
 
 				Marshal.FreeHGlobal(szPath);
 				Module1.DestroyConfig(&config);
+			}
+		}
+
+		private void buttonConvert_Click(object sender, EventArgs e)
+		{
+			using (var dialogOld = new OpenFileDialog())
+			using (var dialogNew = new SaveFileDialog())
+			{
+				if (dialogOld.ShowDialog(this) != DialogResult.OK || dialogNew.ShowDialog(this) != DialogResult.OK)
+				{
+					return;
+				}
+
+				var szPathOld = Marshal.StringToHGlobalAnsi(dialogOld.FileName);
+				var szPathNew = Marshal.StringToHGlobalAnsi(dialogNew.FileName);
+				Module1.ConvertFile(saft, (sbyte*)szPathOld, (sbyte*)szPathNew);
+				Marshal.FreeHGlobal(szPathOld);
+				Marshal.FreeHGlobal(szPathNew);
 			}
 		}
 	}

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using Xunit;
 
@@ -24,5 +25,34 @@ public unsafe class JobTests
 		szPath = Marshal.StringToHGlobalAnsi(path);
 		Assert.False(Module1.LoadConfig(&config, (sbyte*)szPath));
 		Marshal.FreeHGlobal(szPath);
+	}
+
+	[Fact]
+	public void ConvertFileWritesTheImage()
+	{
+		var pathOld = Path.GetTempFileName();
+		var pathNew = Path.GetTempFileName();
+		var old = new byte[4 + 4 * 4096];
+		old[0] = 2;
+		// Big-endian spikes at sample 100 of the pairs (0, 0) and (1, 1).
+		old[4 + 200] = 16;
+		old[4 + 3 * 4096 + 200] = 16;
+		File.WriteAllBytes(pathOld, old);
+		File.Delete(pathNew);
+		var saft = (CSaft*)Module1.NewArray((uint)sizeof(CSaft));
+		var szPathOld = Marshal.StringToHGlobalAnsi(pathOld);
+		var szPathNew = Marshal.StringToHGlobalAnsi(pathNew);
+		Module1.ConvertFile(saft, (sbyte*)szPathOld, (sbyte*)szPathNew);
+		var image = File.ReadAllBytes(pathNew);
+		Assert.Equal(8 + 2 * 256, image.Length);
+		Assert.Equal(new byte[] { 2, 0, 0, 0, 0, 1, 0, 0 }, image.Take(8));
+		Assert.Equal(255, image.Skip(8).Max());
+		File.Delete(pathNew);
+		File.Delete(pathOld);
+		Module1.ConvertFile(saft, (sbyte*)szPathOld, (sbyte*)szPathNew);
+		Assert.False(File.Exists(pathNew));
+		Marshal.FreeHGlobal(szPathOld);
+		Marshal.FreeHGlobal(szPathNew);
+		Module1.DeleteArray(saft);
 	}
 }
