@@ -16,13 +16,11 @@ public unsafe class JobTests
 		CConfig config = default;
 		var szPath = Marshal.StringToHGlobalAnsi(path);
 		Assert.True(Module1.LoadConfig(&config, (sbyte*)szPath));
-		Marshal.FreeHGlobal(szPath);
 		File.Delete(path);
 		Assert.Equal(6, Module1.GetPairCount(&config));
 		Assert.Equal(35, Module1.GetStartPosition(&config));
 		Assert.Equal(416, *(int*)((nint)(&config) + 68));
 		Assert.Equal(500, *(int*)((nint)(&config) + 72));
-		szPath = Marshal.StringToHGlobalAnsi(path);
 		Assert.False(Module1.LoadConfig(&config, (sbyte*)szPath));
 		Marshal.FreeHGlobal(szPath);
 	}
