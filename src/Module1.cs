@@ -376,13 +376,10 @@ static unsafe partial class Module1
 	{
 	}
 
-	/// <summary>
-	/// 416 and 432 match iOverview_BScan_Full_Width and iOverview_BScan_Height.
-	/// </summary>
 	internal static void SetDefaultOverviewSize(CConfig* config)
 	{
-		*(int*)((nint)config + 68) = 416;
-		*(int*)((nint)config + 72) = 432;
+		*(int*)((nint)config + 68) = iOverview_BScan_Full_Width;
+		*(int*)((nint)config + 72) = iOverview_BScan_Height;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
