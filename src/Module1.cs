@@ -580,7 +580,7 @@ static unsafe partial class Module1
 		// Multiplying before dividing keeps precision; each division truncates. With 100 at offset
 		// 80 (key 31), 3 at offset 40 (key 39) and 50 at offset 76 (key 30) the result is 300/5 -
 		// 25 = 35.
-		return ((*(int*)((nint)config + 80)) * (*(int*)((nint)config + 40)) / 5 - (*(int*)((nint)config + 76)) / 2);
+		return *(int*)((nint)config + 80) * *(int*)((nint)config + 40) / 5 - *(int*)((nint)config + 76) / 2;
 	}
 
 	/// <summary>
@@ -631,11 +631,11 @@ static unsafe partial class Module1
 			// gives -2, and a zero sum gives 0.
 			if (sum > 0)
 			{
-				sum = sum + 1024;
+				sum += 1024;
 			}
 			else
 			{
-				sum = sum - 1024;
+				sum -= 1024;
 			}
 
 			var offset = sum / 2048;
@@ -643,7 +643,7 @@ static unsafe partial class Module1
 			{
 				for (var i = 0; i < 2048; i++)
 				{
-					pVector[i] = pVector[i] - offset;
+					pVector[i] -= offset;
 				}
 			}
 		}
@@ -775,8 +775,8 @@ static unsafe partial class Module1
 			return 0;
 		}
 
-		// value / value is 1 here, so the first estimate is half of value + 1, rounded up.
-		var sum = value / value + value;
+		// The first estimate is half of value + 1, rounded up.
+		var sum = value + 1;
 		var estimate = (sum >> 1) + (sum & 1);
 		if (value > estimate)
 		{
@@ -802,7 +802,7 @@ static unsafe partial class Module1
 			return 0;
 		}
 
-		var sum = value / value + value;
+		var sum = value + 1;
 		var estimate = (sum >> 1) + (sum & 1);
 		if (value > estimate)
 		{
@@ -838,7 +838,7 @@ static unsafe partial class Module1
 			for (var i = iStart; i < iEnd; i++)
 			{
 				long difference = (long)pVector[i] - mean;
-				squareSum = squareSum + difference * difference;
+				squareSum += difference * difference;
 			}
 
 			return LongSqrt(squareSum / count);
@@ -852,7 +852,7 @@ static unsafe partial class Module1
 		// The period is scaled by ten so the search runs on a grid of tenth samples. With dPeriod
 		// 8: length 80, halfLength 40, searchRange 4, so the window is the rough peak plus or
 		// minus 4 samples.
-		dPeriod = dPeriod * 10;
+		dPeriod *= 10;
 		var length = (int)dPeriod;
 		var halfLength = (int)(dPeriod * 0.5);
 		var searchRange = halfLength / 10;
@@ -922,7 +922,7 @@ static unsafe partial class Module1
 							var index = k / 10 + firstIndex;
 							if (index >= firstIndex && index <= lastIndex && offset + k >= 0 && offset + k < length)
 							{
-								accumulated = pVector[index] * sine[offset + k] + accumulated;
+								accumulated += pVector[index] * sine[offset + k];
 							}
 						}
 
