@@ -283,27 +283,27 @@ static unsafe partial class Module1
 	/// </summary>
 	[System.Runtime.InteropServices.DllImport("MSVCR100.dll", EntryPoint = "fgets", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
 	[System.Security.SuppressUnmanagedCodeSecurity]
-	internal static extern sbyte* fgets(sbyte* p0, int p1, _iobuf* p2);
+	internal static extern sbyte* fgets(sbyte* szBuffer, int iCount, _iobuf* pFile);
 
 	[System.Runtime.InteropServices.DllImport("MSVCR100.dll", EntryPoint = "fclose", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
 	[System.Security.SuppressUnmanagedCodeSecurity]
-	internal static extern int fclose(_iobuf* p0);
+	internal static extern int fclose(_iobuf* pFile);
 
 	[System.Runtime.InteropServices.DllImport("MSVCR100.dll", EntryPoint = "fputs", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
 	[System.Security.SuppressUnmanagedCodeSecurity]
-	internal static extern int fputs(sbyte* p0, _iobuf* p1);
+	internal static extern int fputs(sbyte* szString, _iobuf* pFile);
 
 	[System.Runtime.InteropServices.DllImport("MSVCR100.dll", EntryPoint = "fopen", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
 	[System.Security.SuppressUnmanagedCodeSecurity]
-	internal static extern _iobuf* fopen(sbyte* p0, sbyte* p1);
+	internal static extern _iobuf* fopen(sbyte* szPath, sbyte* szMode);
 
 	[System.Runtime.InteropServices.DllImport("MSVCR100.dll", EntryPoint = "atof", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
 	[System.Security.SuppressUnmanagedCodeSecurity]
-	internal static extern double atof(sbyte* p0);
+	internal static extern double atof(sbyte* szString);
 
 	[System.Runtime.InteropServices.DllImport("MSVCR100.dll", EntryPoint = "atoi", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
 	[System.Security.SuppressUnmanagedCodeSecurity]
-	internal static extern int atoi(sbyte* p0);
+	internal static extern int atoi(sbyte* szString);
 
 	[System.Runtime.InteropServices.DllImport("MSVCR100.dll", EntryPoint = "__iob_func", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
 	[System.Security.SuppressUnmanagedCodeSecurity]
@@ -311,55 +311,55 @@ static unsafe partial class Module1
 
 	[System.Runtime.InteropServices.DllImport("MSVCR100.dll", EntryPoint = "fflush", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
 	[System.Security.SuppressUnmanagedCodeSecurity]
-	internal static extern int fflush(_iobuf* p0);
+	internal static extern int fflush(_iobuf* pFile);
 
 	[System.Runtime.InteropServices.DllImport("MSVCR100.dll", EntryPoint = "strchr", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
 	[System.Security.SuppressUnmanagedCodeSecurity]
-	internal static extern sbyte* strchr(sbyte* p0, int p1);
+	internal static extern sbyte* strchr(sbyte* szString, int iCharacter);
 
 	[System.Runtime.InteropServices.DllImport("MSVCR100.dll", EntryPoint = "??3@YAXPAX@Z", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
 	[System.Security.SuppressUnmanagedCodeSecurity]
-	internal static extern void OperatorDelete(void* p0);
+	internal static extern void OperatorDelete(void* p);
 
 	[System.Runtime.InteropServices.DllImport("MSVCR100.dll", EntryPoint = "??2@YAPAXI@Z", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
 	[System.Security.SuppressUnmanagedCodeSecurity]
-	internal static extern void* OperatorNew(uint p0);
+	internal static extern void* OperatorNew(uint cb);
 
 	[System.Runtime.InteropServices.DllImport("MSVCR100.dll", EntryPoint = "fread", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
 	[System.Security.SuppressUnmanagedCodeSecurity]
-	internal static extern uint fread(void* p0, uint p1, uint p2, _iobuf* p3);
+	internal static extern uint fread(void* pBuffer, uint cbSize, uint iCount, _iobuf* pFile);
 
 	[System.Runtime.InteropServices.DllImport("MSVCR100.dll", EntryPoint = "fwrite", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
 	[System.Security.SuppressUnmanagedCodeSecurity]
-	internal static extern uint fwrite(void* p0, uint p1, uint p2, _iobuf* p3);
+	internal static extern uint fwrite(void* pBuffer, uint cbSize, uint iCount, _iobuf* pFile);
 
 	[System.Runtime.InteropServices.DllImport("MSVCR100.dll", EntryPoint = "memmove", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
 	[System.Security.SuppressUnmanagedCodeSecurity]
-	internal static extern void* memmove(void* p0, void* p1, uint p2);
+	internal static extern void* memmove(void* pDest, void* pSource, uint cb);
 
 	[System.Runtime.InteropServices.DllImport("MSVCR100.dll", EntryPoint = "strcpy_s", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
 	[System.Security.SuppressUnmanagedCodeSecurity]
-	internal static extern int strcpy_s(sbyte* p0, uint p1, sbyte* p2);
+	internal static extern int strcpy_s(sbyte* szDest, uint cbDest, sbyte* szSource);
 
 	[System.Runtime.InteropServices.DllImport("MSVCR100.dll", EntryPoint = "malloc", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
 	[System.Security.SuppressUnmanagedCodeSecurity]
-	internal static extern void* malloc(uint p0);
+	internal static extern void* malloc(uint cb);
 
 	[System.Runtime.InteropServices.DllImport("MSVCR100.dll", EntryPoint = "free", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
 	[System.Security.SuppressUnmanagedCodeSecurity]
-	internal static extern void free(void* p0);
+	internal static extern void free(void* p);
 
 	[System.Runtime.InteropServices.DllImport("MSVCR100.dll", EntryPoint = "strlen", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
 	[System.Security.SuppressUnmanagedCodeSecurity]
-	internal static extern uint strlen(sbyte* p0);
+	internal static extern uint strlen(sbyte* szString);
 
 	[System.Runtime.InteropServices.DllImport("MSVCR100.dll", EntryPoint = "memcpy", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
 	[System.Security.SuppressUnmanagedCodeSecurity]
-	internal static extern void* memcpy(void* p0, void* p1, uint p2);
+	internal static extern void* memcpy(void* pDest, void* pSource, uint cb);
 
 	[System.Runtime.InteropServices.DllImport("MSVCR100.dll", EntryPoint = "strcmp", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
 	[System.Security.SuppressUnmanagedCodeSecurity]
-	internal static extern int strcmp(sbyte* p0, sbyte* p1);
+	internal static extern int strcmp(sbyte* szString1, sbyte* szString2);
 
 	internal static int Round(double dVal)
 	{
@@ -745,9 +745,9 @@ static unsafe partial class Module1
 		return ((pucBuffer[3] * 256u + pucBuffer[2]) * 256u + pucBuffer[1]) * 256u + pucBuffer[0];
 	}
 
-	internal static void SwapByteOrder(CSaft* saft, short* psDectVector, short* psSourceVector, int iLength)
+	internal static void SwapByteOrder(CSaft* saft, short* psDestVector, short* psSourceVector, int iLength)
 	{
-		if (psDectVector != null && psSourceVector != null && 0 < iLength)
+		if (psDestVector != null && psSourceVector != null && 0 < iLength)
 		{
 			// Each element is read before it is written, so source and destination may be the same
 			// buffer.
@@ -757,7 +757,7 @@ static unsafe partial class Module1
 				// The right shift of a short extends the sign, so the mask keeps only the old high
 				// byte; the cast drops what the left shift pushes past 16 bits. 0x1234 becomes
 				// 0x3412 and 0x80FF becomes 0xFF80.
-				psDectVector[i] = (short)(((value >> 8) & 255) | (value << 8));
+				psDestVector[i] = (short)(((value >> 8) & 255) | (value << 8));
 			}
 		}
 	}
