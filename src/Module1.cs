@@ -747,7 +747,7 @@ static unsafe partial class Module1
 
 	internal static void SwapByteOrder(CSaft* saft, short* psDestVector, short* psSourceVector, int iLength)
 	{
-		if (psDestVector != null && psSourceVector != null && 0 < iLength)
+		if (psDestVector != null && psSourceVector != null && iLength > 0)
 		{
 			// Each element is read before it is written, so source and destination may be the same
 			// buffer.
